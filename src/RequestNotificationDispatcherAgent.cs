@@ -316,7 +316,7 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
             // Each node is keyed by NodePrefix, or by NodeUniqueId when the prefix is blank.
             // ToDictionary throws if two nodes share a key, and the indexer below throws if a
             // marketplace code has no node entry.
-            Dictionary<string, string> endPointsMvsURLS = NodeConfigurationGenerated.Repository.GetAll().ToDictionary(k => (string.IsNullOrWhiteSpace(k.NodePrefix)) ? k.NodeUniqueId : k.NodePrefix, v => v.ReceiverServiceEndpointName);
+            Dictionary<string, string> endPointsMvsURLS = NodeConfiguration.Repository.GetAll().ToDictionary(k => (string.IsNullOrWhiteSpace(k.NodePrefix)) ? k.NodeUniqueId : k.NodePrefix, v => v.ReceiverServiceEndpointName);
             foreach (KeyValuePair<string, List<DeliverMessageRequestMessage>> k in targetMarketplacesVsMessages)
             {
                 // The Admin node delivers straight to every marketplace. Any other node delivers

@@ -6,7 +6,7 @@ using Fenlalio.CommonLibrary.Entities.Communications;
 using Fenlalio.CommonLibrary.Entities.Configuration;
 using Fenlalio.CommonLibrary.Services.Implementation.Communications;
 using Fenlalio.Communication.Library.DispatcherAgent;
-using NextWay.Services.Communication.Contracts;
+using AlneDex.Services.Communication.Contracts;
 using Fenlalio.CommonLibrary.BusinessTransactions;
 
 namespace Fenlalio.Communication.Library.MessageDispatcherAgent

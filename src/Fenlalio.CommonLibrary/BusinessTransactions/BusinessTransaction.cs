@@ -1,0 +1,30 @@
+using System;
+
+namespace Fenlalio.CommonLibrary.BusinessTransactions
+{
+    /// <summary>
+    /// The context of one business process run: which process, from which application, for whom.
+    /// </summary>
+    public class BusinessTransaction : IDisposable
+    {
+        public BusinessTransaction(string processCode, ApplicationInfo applicationInfo, SessionInfo sessionInfo, ProcessInfo processInfo)
+        {
+            ProcessCode = processCode;
+            ApplicationInfo = applicationInfo;
+            SessionInfo = sessionInfo;
+            ProcessInfo = processInfo;
+        }
+
+        public string ProcessCode { get; }
+        public ApplicationInfo ApplicationInfo { get; }
+        public SessionInfo SessionInfo { get; }
+        public ProcessInfo ProcessInfo { get; }
+
+        /// <summary>
+        /// The transaction holds no resources; it is disposable so that callers scope it.
+        /// </summary>
+        public void Dispose()
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Fenlalio.CommonLibrary.Common
+{
+    public enum AddressFieldNameEnum
+    {
+        To
+    }
+}

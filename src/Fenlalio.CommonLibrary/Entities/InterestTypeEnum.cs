@@ -1,0 +1,8 @@
+namespace Fenlalio.CommonLibrary.Entities
+{
+    public enum InterestTypeEnum
+    {
+        FullInterest,
+        PartialInterest
+    }
+}
