@@ -31,14 +31,14 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
             {
                 using (var receiverServiceClient = new ReceiverServiceClient(adminNode.ReceiverServiceEndpointName))
                 {
-                    // Each recipient gets its own request, but every envelope is built from the
-                    // whole targetRecipients list, not just the current recipient.
+                    // Each recipient gets its own request, whose envelope is addressed to that
+                    // recipient alone.
                     foreach (var recipient in targetRecipients)
                     {
                         DeliverMessageResponseMessage response = null;
                         var request = new DeliverMessageRequestMessage(businessTransaction)
                         {
-                            Envelope = ReceiverServiceAdapter.Transform(item, targetRecipients),
+                            Envelope = ReceiverServiceAdapter.Transform(item, new[] { recipient }),
                             AcknowledgeType = CommunicationsServiceAdapter.Transform(item.AcknowledgeType),
                             IsAsyncDelivery = isAsyncCall
                         };
