@@ -157,11 +157,11 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                 // The size estimate starts as the content length plus the envelope overhead. Each
                 // recipient then adds its address size plus its field count times the field size.
                 // For example, 10000 bytes of content with one three-field address gives 10000 +
-                // 905 + 2373 + 3*1218 = 16932.
-                var serializedItem = item.ContentData.Length + ENVELOPE_ITEM_SIZE;
+                // 905 + 2373 + 3*1218 = 16932. The estimate starts afresh for each marketplace.
                 string key = null;
                 foreach (var marketplaceCodeCompanyCodeList in marketplaceCodeCompanyCodesDictionary)
                 {
+                    var serializedItem = item.ContentData.Length + ENVELOPE_ITEM_SIZE;
                     key = marketplaceCodeCompanyCodeList.Key;
                     messageRequestDictionary.Add(key, new Dictionary<DeliverMessageRequestMessage, List<CommunicationAddress>>());
 
@@ -233,10 +233,10 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
 
             if (processCommunicationAddresses.Count > 0)
             {
-                var serializedItem = item.ContentData.Length + ENVELOPE_ITEM_SIZE;
                 string key = null;
                 foreach (var procedureList in processCommunicationAddresses)
                 {
+                    var serializedItem = item.ContentData.Length + ENVELOPE_ITEM_SIZE;
                     key = procedureList.Key;
                     // A procedure key can match a marketplace key. Its requests then join that
                     // key's requests and go to the same node.
