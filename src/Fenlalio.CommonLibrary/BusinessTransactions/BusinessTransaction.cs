@@ -9,16 +9,12 @@ namespace Fenlalio.CommonLibrary.BusinessTransactions
     {
         public BusinessTransaction(string processCode, ApplicationInfo applicationInfo, SessionInfo sessionInfo, ProcessInfo processInfo)
         {
-            ProcessCode = processCode;
             ApplicationInfo = applicationInfo;
             SessionInfo = sessionInfo;
-            ProcessInfo = processInfo;
         }
 
-        public string ProcessCode { get; }
         public ApplicationInfo ApplicationInfo { get; }
         public SessionInfo SessionInfo { get; }
-        public ProcessInfo ProcessInfo { get; }
 
         /// <summary>
         /// The transaction holds no resources; it is disposable so that callers scope it.
