@@ -315,10 +315,10 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                         }
                         catch (Exception exc)
                         {
-                            // The first failed request reports errors for its own recipients and
-                            // then stops. Requests that have not been sent yet get no report.
+                            // A failed request reports errors for its own recipients, and the
+                            // remaining requests are still sent.
                             AddErrorsToDeliveryReportList(deliveryReports, messageRequest.Value[request], exc.Message);
-                            return deliveryReports;
+                            continue;
                         }
 
                         AddSuccessToDeliveryReportList(deliveryReports, messageRequest.Value[request], CommunicationsServiceAdapter.Transform(response.AcknowledgeInfo));

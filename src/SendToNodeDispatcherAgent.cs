@@ -49,12 +49,11 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                         }
                         catch (Exception exc)
                         {
-                            // The first failed delivery stops the loop. The failing recipient gets
-                            // an error report, recipients already sent keep their success reports,
-                            // and the rest get no report at all.
+                            // A failed delivery gives its recipient an error report, and the
+                            // loop goes on to the remaining recipients.
                             AddErrorsToDeliveryReportList(deliveryReports, recipient, exc.Message);
 
-                            return deliveryReports;
+                            continue;
                         }
 
                         AddSuccessToDeliveryReportList(deliveryReports, recipient, CommunicationsServiceAdapter.Transform(response.AcknowledgeInfo));

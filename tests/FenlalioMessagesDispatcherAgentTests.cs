@@ -108,16 +108,16 @@ namespace Fenlalio.Communication.Library.Tests
         }
 
         [Fact]
-        public void NodeDownReportsTheRecipientsOfItsRequest()
+        public void NodeDownReportsTheRecipientsOfItsRequestAndTheOtherNodesStillGetTheirs()
         {
             OnMarketplace("MKT1", "ACME");
             OnMarketplace("MKT2", "GLOBEX");
-            ReceiverServiceClient.Inboxes.Remove("MKT2ReceiverService");
+            ReceiverServiceClient.Inboxes.Remove("MKT1ReceiverService");
 
             var reports = new FenlalioMessagesDispatcherAgent().SendItem(NewItem(), new[] { Address("C:ACME"), Address("C:GLOBEX") }, false).ToList();
 
-            Assert.Equal(new[] { ("C:ACME", true), ("C:GLOBEX", false) }, reports.Select(r => (r.Recipient.Fields[0].Value, r.IsDelivered)));
-            Assert.NotNull(reports[1].ErrorMessage);
+            Assert.Equal(new[] { ("C:ACME", false), ("C:GLOBEX", true) }, reports.Select(r => (r.Recipient.Fields[0].Value, r.IsDelivered)));
+            Assert.NotNull(reports[0].ErrorMessage);
         }
     }
 }

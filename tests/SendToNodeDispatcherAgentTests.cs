@@ -24,15 +24,14 @@ namespace Fenlalio.Communication.Library.Tests
         }
 
         [Fact]
-        public void AdminNodeDownReportsTheFirstRecipientOnly()
+        public void AdminNodeDownReportsEveryRecipient()
         {
             ReceiverServiceClient.Inboxes.Remove("AdminReceiverService");
 
-            var report = Assert.Single(new SendToNodeDispatcherAgent().SendItem(Item, new[] { Address("C:ACME"), Address("C:GLOBEX") }, false));
+            var reports = new SendToNodeDispatcherAgent().SendItem(Item, new[] { Address("C:ACME"), Address("C:GLOBEX") }, false).ToList();
 
-            Assert.Equal("C:ACME", report.Recipient.Fields[0].Value);
-            Assert.False(report.IsDelivered);
-            Assert.NotNull(report.ErrorMessage);
+            Assert.Equal(new[] { "C:ACME", "C:GLOBEX" }, reports.Select(r => r.Recipient.Fields[0].Value));
+            Assert.All(reports, report => Assert.True(!report.IsDelivered && report.ErrorMessage != null));
         }
     }
 }
