@@ -165,10 +165,9 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                             foreach (NoticeCompany notice in invitedCompanies)
                             {
                                 inv.Companies.Add(notice);
-                                // A batch is flushed only once it passes the limit, that is at 51
-                                // entries. For example, 120 companies give batches of 51, 51 and
-                                // 18.
-                                if (inv.Companies.Count > COMPANIES_LIST_SIZE)
+                                // A batch is flushed once it reaches the limit of 50 entries. For
+                                // example, 120 companies give batches of 50, 50 and 20.
+                                if (inv.Companies.Count >= COMPANIES_LIST_SIZE)
                                 {
                                     // Each batch is a deep clone of the item with the notice's
                                     // current company list serialized into it. The shared notice
@@ -213,12 +212,12 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                         targetMarketplacesVsOutboxItems[marketplaceCode].Add(newItem);
 
                         ine.Companies = new EntityList<NoticeCompany>();
-                        // Partial-interest companies are batched like invitations, flushing at 51
+                        // Partial-interest companies are batched like invitations, flushing at 50
                         // entries.
                         foreach (NoticeCompany notice in invitedCompanies.Where(inList => (inList.InterestScope == InterestTypeEnum.PartialInterest)).Select(t => t))
                         {
                             ine.Companies.Add(notice);
-                            if (ine.Companies.Count > COMPANIES_LIST_SIZE)
+                            if (ine.Companies.Count >= COMPANIES_LIST_SIZE)
                             {
                                 OutboxItem ouInterestItem = item.Clone(true);
                                 ouInterestItem.ContentData = ine.SerializeToXml();
@@ -240,14 +239,14 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                     else if (notifTypeCode.Value == "NegotiationNotice")
                     {
                         // Same batching as invitations: one item if 50 or fewer companies,
-                        // otherwise batches flushed at 51.
+                        // otherwise batches flushed at 50.
                         if (invitedCompanies.Count() > COMPANIES_LIST_SIZE)
                         {
                             neg.Companies = new EntityList<NoticeCompany>();
                             foreach (NoticeCompany notice in invitedCompanies)
                             {
                                 neg.Companies.Add(notice);
-                                if (neg.Companies.Count > COMPANIES_LIST_SIZE)
+                                if (neg.Companies.Count >= COMPANIES_LIST_SIZE)
                                 {
                                     OutboxItem newItem = item.Clone(true);
                                     newItem.ContentData = neg.SerializeToXml();

@@ -56,7 +56,7 @@ namespace Fenlalio.Communication.Library.Tests
 
             new RequestNotificationDispatcherAgent().SendItem(item, new[] { Address("InvitationNotice") }, false).ToList();
 
-            Assert.Equal(new[] { 51, 51, 18 }, NoticesIn<InvitationNotice>("MKT1").Select(n => n.Companies.Count));
+            Assert.Equal(new[] { 50, 50, 20 }, NoticesIn<InvitationNotice>("MKT1").Select(n => n.Companies.Count));
         }
 
         [Fact]
@@ -69,7 +69,7 @@ namespace Fenlalio.Communication.Library.Tests
             new RequestNotificationDispatcherAgent().SendItem(item, new[] { Address("InterestNotice") }, false).ToList();
 
             var sent = NoticesIn<InterestNotice>("MKT1");
-            Assert.Equal(new[] { 2, 51, 9 }, sent.Select(n => n.Companies.Count));
+            Assert.Equal(new[] { 2, 50, 10 }, sent.Select(n => n.Companies.Count));
             Assert.All(sent[0].Companies, c => Assert.Equal(InterestTypeEnum.FullInterest, c.InterestScope));
             Assert.All(sent.Skip(1).SelectMany(n => n.Companies), c => Assert.Equal(InterestTypeEnum.PartialInterest, c.InterestScope));
         }
