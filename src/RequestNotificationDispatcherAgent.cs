@@ -116,7 +116,7 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                 // call. For example, 7000 codes make groups of 3000, 3000 and 1000.
                 List<List<string>> cmpCodes =
                     toAddCompanies.Keys.Select((x, i) => new { Index = i, Value = x })
-                        .GroupBy(x => x.Index / 3000)
+                        .GroupBy(x => x.Index / FenlalioMessagesDispatcherAgent.COMPANIES_QUERIE_SIZE_ITEMS)
                         .Select(x => x.Select(v => v.Value).ToList()).ToList();
                 foreach (List<string> codes in cmpCodes)
                 {
