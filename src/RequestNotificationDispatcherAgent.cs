@@ -297,17 +297,17 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                             return reports;
                         }
 
-                        DeliverMessageRequestMessage ct = new DeliverMessageRequestMessage(new RequestMessageInfo() { ApplicationName = CommonSettings.ApplicationName, CompanyCode = CommonSettings.SystemCompanyCode, UserCode = CommonSettings.SystemUserCode });
-                        ct.Envelope = ReceiverServiceAdapter.Transform(mktSpecificItem, targetRecipients);
+                        DeliverMessageRequestMessage messageRequest = new DeliverMessageRequestMessage(new RequestMessageInfo() { ApplicationName = CommonSettings.ApplicationName, CompanyCode = CommonSettings.SystemCompanyCode, UserCode = CommonSettings.SystemUserCode });
+                        messageRequest.Envelope = ReceiverServiceAdapter.Transform(mktSpecificItem, targetRecipients);
                         // The acknowledge type comes from the incoming item, so every batch shares
                         // it.
-                        ct.AcknowledgeType = CommunicationsServiceAdapter.Transform(item.AcknowledgeType);
-                        ct.IsAsyncDelivery = isAsyncCall;
+                        messageRequest.AcknowledgeType = CommunicationsServiceAdapter.Transform(item.AcknowledgeType);
+                        messageRequest.IsAsyncDelivery = isAsyncCall;
 
                         // Messages are grouped by marketplace code so that one receiver client
                         // serves each marketplace.
                         if (!targetMarketplacesVsMessages.ContainsKey(k.Key)) { targetMarketplacesVsMessages.Add(k.Key, new List<DeliverMessageRequestMessage>()); }
-                        targetMarketplacesVsMessages[k.Key].Add(ct);
+                        targetMarketplacesVsMessages[k.Key].Add(messageRequest);
                     }
                 }
             }
@@ -315,7 +315,7 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
             // Each node is keyed by NodePrefix, or by NodeUniqueId when the prefix is blank.
             // ToDictionary throws if two nodes share a key, and the indexer below throws if a
             // marketplace code has no node entry.
-            Dictionary<string, string> endPointsMvsURLS = NodeConfiguration.Repository.GetAll().ToDictionary(k => (string.IsNullOrWhiteSpace(k.NodePrefix)) ? k.NodeUniqueId : k.NodePrefix, v => v.ReceiverServiceEndpointName);
+            Dictionary<string, string> marketplacesVsEndpointNames = NodeConfiguration.Repository.GetAll().ToDictionary(k => (string.IsNullOrWhiteSpace(k.NodePrefix)) ? k.NodeUniqueId : k.NodePrefix, v => v.ReceiverServiceEndpointName);
             foreach (KeyValuePair<string, List<DeliverMessageRequestMessage>> k in targetMarketplacesVsMessages)
             {
                 // The Admin node delivers straight to every marketplace. Any other node delivers
@@ -324,7 +324,7 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                 string correctEndPoint = (CommonSettings.UniqueNodeId == "Admin" || k.Key == CommonSettings.MarketPlaceName) ? k.Key : "Admin";
                 // One client connection is opened per target marketplace and reused for all of its
                 // messages.
-                using (ReceiverServiceClient client = new ReceiverServiceClient(endPointsMvsURLS[correctEndPoint]))
+                using (ReceiverServiceClient client = new ReceiverServiceClient(marketplacesVsEndpointNames[correctEndPoint]))
                 {
                     foreach (DeliverMessageRequestMessage message in k.Value)
                     {
