@@ -46,7 +46,7 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                 // start from the length of ContentData after storing.
                 if (item.ContentData.Length > CommonSettings.MaxContentDataSize && item.ContentType != ContentTypeEnum.EmailLegacy)
                 {
-                    Fenlalio.CommonLibrary.EntitiesBase.Helpers.CommonClientDispatcher.StoreContentData(item);
+                    CommonClientDispatcher.StoreContentData(item);
                 }
             }
             catch (ArchiveClientException exc)

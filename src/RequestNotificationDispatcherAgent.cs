@@ -130,14 +130,14 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                         });
 
                         request.PortalCode = CommonSettings.PortalCode;
-                        request.CompanyCodes = new Fenlalio.CommonLibrary.Collections.StringListDataRecord(codes);
+                        request.CompanyCodes = new StringListDataRecord(codes);
 
                         CompanyGetMarketplaceConfigurationByPortalResponseMessage response = client.CompanyGetMarketplaceConfigurationByPortal(request);
                         // Companies the lookup returns for no marketplace fall out here and never
                         // get a message.
                         if (response.QueryResult != null && response.QueryResult.Count > 0)
                         {
-                            foreach (AlneDex.Services.Community.Contracts.Companies.CompanyGetMarketplaceConfigurationByPortalQueryResultSetDataContract res in response.QueryResult.Items)
+                            foreach (CompanyGetMarketplaceConfigurationByPortalQueryResultSetDataContract res in response.QueryResult.Items)
                             {
                                 if (!companyCodesInCurrentMarketplace.ContainsKey(res.MarketplaceConfigurationCode))
                                 {
@@ -204,7 +204,7 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                     {
                         // All full-interest companies go into one item with no size limit. This
                         // item is added even when no company has full interest.
-                        ine.Companies = new EntityList<NoticeCompany>(invitedCompanies.Where(inList => (inList.InterestScope == InterestTypeEnum.FullInterest)).Select(t => t));
+                        ine.Companies = new EntityList<NoticeCompany>(invitedCompanies.Where(inList => (inList.InterestScope == InterestTypeEnum.FullInterest)));
                         OutboxItem newItem = item.Clone(true);
                         newItem.ContentData = ine.SerializeToXml();
                         //Store outbox item
@@ -214,7 +214,7 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
                         ine.Companies = new EntityList<NoticeCompany>();
                         // Partial-interest companies are batched like invitations, flushing at 50
                         // entries.
-                        foreach (NoticeCompany notice in invitedCompanies.Where(inList => (inList.InterestScope == InterestTypeEnum.PartialInterest)).Select(t => t))
+                        foreach (NoticeCompany notice in invitedCompanies.Where(inList => (inList.InterestScope == InterestTypeEnum.PartialInterest)))
                         {
                             ine.Companies.Add(notice);
                             if (ine.Companies.Count >= COMPANIES_LIST_SIZE)
