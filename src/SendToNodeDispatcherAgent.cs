@@ -86,13 +86,7 @@ namespace Fenlalio.Communication.Library.MessageDispatcherAgent
 
             var processInfo = new ProcessInfo();
 
-            var businessTransaction = new BusinessTransaction
-                (processCode,
-                applicationInfo,
-                sessionInfo,
-                processInfo);
-
-            return businessTransaction;
+            return new BusinessTransaction(processCode, applicationInfo, sessionInfo, processInfo);
         }
     }
 }
